@@ -20,7 +20,8 @@ public class ProgramTests
 {
     const string Key = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\PINGdBm";
     static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
-    static readonly string Home = Path.Combine(Path.GetTempPath(), "pingdbm-tests");
+    // With an umlaut, as in a Windows profile path such as C:\Users\Jürgen.
+    static readonly string Home = Path.Combine(Path.GetTempPath(), "pingdbm-tests-jürgen");
     static readonly string Dir = Path.Combine(Home, "data", "Programs", "PINGdBm");
     static readonly string App = Path.Combine(Home, "launcher", "PINGdBm-App");
     static readonly string PowerShellLog = Path.Combine(Home, "powershell.log");

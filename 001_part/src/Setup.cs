@@ -391,11 +391,12 @@ internal static class Setup
         // uninstaller EXE.
         string wait = cmd.StartsWith("rmdir") ? Dir : Path.Combine(Dir, "PINGdBm-Deinstallieren.exe");
         // One try per second and at most 30 tries (about 30 s) while this process exits and
-        // releases the EXE; the last line deletes the script itself.
+        // releases the EXE; the last line deletes the script itself. cmd reads the script in the
+        // console's code page, so chcp 65001 has it read as the UTF-8 it is written in (no BOM).
         File.WriteAllText(bat,
-            "@echo off\r\nset n=0\r\n:loop\r\ntimeout /t 1 /nobreak >nul\r\n"
+            "@echo off\r\nchcp 65001 >nul\r\nset n=0\r\n:loop\r\ntimeout /t 1 /nobreak >nul\r\n"
             + cmd + " 2>nul\r\nif not exist \"" + wait + "\" goto done\r\nset /a n+=1\r\nif %n% lss 30 goto loop\r\n:done\r\n(goto) 2>nul & del \"%~f0\"\r\n",
-            System.Text.Encoding.Default);
+            new System.Text.UTF8Encoding(false));
         ProcessStartInfo si = new ProcessStartInfo("cmd.exe", "/c \"" + bat + "\"");
         si.CreateNoWindow = true; si.UseShellExecute = false; si.WindowStyle = ProcessWindowStyle.Hidden;
         si.WorkingDirectory = Path.GetTempPath();
