@@ -185,6 +185,8 @@ internal static class Setup
             // ShowDialog needs before it starts the program.
             if (done) { f.DialogResult = DialogResult.OK; f.Close(); return; }
             ok.Enabled = false; ca.Enabled = false; ckStart.Enabled = ckRun.Enabled = ckDesk.Enabled = false;
+            // Remove (the last control on an update) waits too, so no uninstall runs beside the steps.
+            if (update) f.Controls[f.Controls.Count - 1].Enabled = false;
             bar.Visible = true; step.Visible = true;
 
             List<KeyValuePair<string, Action>> steps = new List<KeyValuePair<string, Action>>();
@@ -288,10 +290,13 @@ internal static class Setup
             int w = Math.Max((int)(96f * s), TextRenderer.MeasureText(left.Text, left.Font).Width + (int)(36f * s));
             left.SetBounds(pad, y, w, h);
         }
-        f.HandleCreated += delegate
+        // CreateGraphics above has already created the handle, so the dark title bar is set now
+        // and again whenever the handle is created anew.
+        EventHandler dark = delegate
         {
             try { int one = 1; DwmSetWindowAttribute(f.Handle, 20, ref one, 4); } catch { }
         };
+        f.HandleCreated += dark; dark(f, EventArgs.Empty);
     }
 
     // Eintrag unter "Apps" = unter Windows angemeldet
@@ -341,7 +346,7 @@ internal static class Setup
             App, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return 0;
 
         // Messungen/Einstellungen gehoeren dir - nur auf Wunsch werden sie geloescht
-        DialogResult keep = MessageBox.Show(L("Sollen auch deine Messungen, Einstellungen (z. B. Farben) und der Grundriss gelöscht werden?\n\nJa = alles löschen\nNein = behalten (für eine spätere Installation)\n\nGespeichert sind sie in:\n" + Dir + "\\PINGdBm-App", "Delete your measurements, settings (e.g. colours) and floor plan as well?\n\nYes = delete everything\nNo = keep them (for a later installation)\n\nThey are stored in:\n" + Dir + "\\PINGdBm-App"), App, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1);
+        DialogResult keep = MessageBox.Show(L("Sollen auch deine Messungen, Einstellungen (z. B. Farben) und der Grundriss gelöscht werden?\n\nJa = alles löschen\nNein = behalten (für eine spätere Installation)\n\nGespeichert sind sie in:\n" + Dir + "\\PINGdBm-App", "Delete your measurements, settings (e.g. colours) and floor plan as well?\n\nYes = delete everything\nNo = keep them (for a later installation)\n\nThey are stored in:\n" + Dir + "\\PINGdBm-App"), App, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
         // The dialog asks whether to delete, so Yes there becomes No here: data == Yes means keep
         // the data, Cancel aborts before anything is removed.
         DialogResult data = keep == DialogResult.Yes ? DialogResult.No : keep == DialogResult.No ? DialogResult.Yes : DialogResult.Cancel;
