@@ -133,9 +133,9 @@ internal static class Setup
         t.Text = update ? L("PINGdBm aktualisieren", "Update PINGdBm") : L("PINGdBm installieren", "Install PINGdBm");
         t.Font = new Font("Segoe UI Semibold", 16F);
         t.Left = 92; t.Top = 22; t.Width = 440; t.Height = 34;
-        Label ver2 = new Label();
-        ver2.Text = L("Version ", "Version ") + ver + L("  ·  fest auf diesem PC", "  ·  firmly on this PC");
-        ver2.ForeColor = Muted; ver2.Left = 94; ver2.Top = 56; ver2.Width = 440; ver2.Height = 22;
+        Label subtitle = new Label();
+        subtitle.Text = L("Version ", "Version ") + ver + L("  ·  fest auf diesem PC", "  ·  firmly on this PC");
+        subtitle.ForeColor = Muted; subtitle.Left = 94; subtitle.Top = 56; subtitle.Width = 440; subtitle.Height = 22;
         Label info = new Label();
         info.Left = 24; info.Top = 96; info.Width = 532; info.Height = 86; info.ForeColor = Muted;
         info.Text = L("Für dich als Windows-Benutzer, ohne Administrator-Rechte. Deinstallieren geht später unter Einstellungen → Apps.\nOrdner: ", "For you as Windows user, no administrator rights needed. Uninstall later under Settings → Apps.\nFolder: ") + Dir + (update ? L("\nDeine Messungen und Einstellungen bleiben erhalten.", "\nYour measurements and settings are kept.") : String.Empty);
@@ -162,7 +162,7 @@ internal static class Setup
         ca.SetBounds(454, 328, 82, 36);
         ca.DialogResult = DialogResult.Cancel;
 
-        f.Controls.AddRange(new Control[] { pic, t, ver2, info, ckStart, ckDesk, ckRun, bar, step, ok, ca });
+        f.Controls.AddRange(new Control[] { pic, t, subtitle, info, ckStart, ckDesk, ckRun, bar, step, ok, ca });
 
         bool wantRemove = false;
         if (update)
@@ -346,11 +346,10 @@ internal static class Setup
             App, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return 0;
 
         // Messungen/Einstellungen gehoeren dir - nur auf Wunsch werden sie geloescht
-        DialogResult keep = MessageBox.Show(L("Sollen auch deine Messungen, Einstellungen (z. B. Farben) und der Grundriss gelöscht werden?\n\nJa = alles löschen\nNein = behalten (für eine spätere Installation)\n\nGespeichert sind sie in:\n" + Dir + "\\PINGdBm-App", "Delete your measurements, settings (e.g. colours) and floor plan as well?\n\nYes = delete everything\nNo = keep them (for a later installation)\n\nThey are stored in:\n" + Dir + "\\PINGdBm-App"), App, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
-        // The dialog asks whether to delete, so Yes there becomes No here: data == Yes means keep
-        // the data, Cancel aborts before anything is removed.
-        DialogResult data = keep == DialogResult.Yes ? DialogResult.No : keep == DialogResult.No ? DialogResult.Yes : DialogResult.Cancel;
-        if (data == DialogResult.Cancel) return 0;
+        DialogResult delete = MessageBox.Show(L("Sollen auch deine Messungen, Einstellungen (z. B. Farben) und der Grundriss gelöscht werden?\n\nJa = alles löschen\nNein = behalten (für eine spätere Installation)\n\nGespeichert sind sie in:\n" + Dir + "\\PINGdBm-App", "Delete your measurements, settings (e.g. colours) and floor plan as well?\n\nYes = delete everything\nNo = keep them (for a later installation)\n\nThey are stored in:\n" + Dir + "\\PINGdBm-App"), App, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
+        // The dialog asks whether to delete: No keeps the data, Cancel aborts before anything is
+        // removed.
+        if (delete == DialogResult.Cancel) return 0;
 
         // Shortcuts and the registry entry are removed in both cases, before any files.
         TryDelete(StartLnk);
@@ -360,7 +359,7 @@ internal static class Setup
         string appData = Path.Combine(Dir, "PINGdBm-App");
         // Keeping data: the program files go, but the measurements folder and settings.ini in
         // PINGdBm-App stay, and so does the folder itself.
-        if (data == DialogResult.Yes)
+        if (delete == DialogResult.No)
         {
             try { TryDelete(Path.Combine(Dir, "PINGdBm.exe")); } catch { }
             try { TryDelete(Path.Combine(Dir, "INSTALLED.txt")); } catch { }
