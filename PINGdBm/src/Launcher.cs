@@ -61,7 +61,7 @@ internal static class Launcher
         // proportions on every screen and never falls back to bitmap scaling.
         float z = 1f;
         // For example, 144 dpi gives z = 1.5 and S(64) = 96. If the DPI cannot be read, z stays 1.
-        try { using (Graphics g0 = Graphics.FromHwnd(IntPtr.Zero)) z = g0.DpiX / 96f; } catch { }
+        try { using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) z = g.DpiX / 96f; } catch { }
         Func<int,int> S = v => (int)Math.Round(v * z);
 
         var form = new Form();
@@ -79,10 +79,10 @@ internal static class Launcher
 
         var title = new Label { Text = "PINGdBm", AutoSize = true, Left = S(100), Top = S(20),
                                 ForeColor = Color.FromArgb(246, 239, 233), Font = new Font("Segoe UI Semibold", 15f), BackColor = Color.Transparent };
-        var info = new Label { Text = de ? "wird vorbereitet (einmalig) …" : "preparing (once) …", AutoSize = true, Left = S(102),
+        var info = new Label { Text = first, AutoSize = true, Left = S(102),
                                ForeColor = Color.FromArgb(176, 160, 148), Font = new Font("Segoe UI", 10f), BackColor = Color.Transparent };
         info.Top = title.Top + title.PreferredHeight + S(2);   // .NET pads AutoSize labels a lot — keep the lines close
-        info.Text = de ? "wird gestartet …" : "starting …";
+        info.Text = started;
         // Math.Max keeps the track at least 3 px high at low DPI.
         var track = new Panel { Left = S(104), Top = info.Top + info.PreferredHeight + S(10), Width = S(250), Height = Math.Max(3, S(4)), BackColor = Color.FromArgb(54, 48, 45) };
         var run   = new Panel { Left = 0, Top = 0, Width = S(70), Height = track.Height, BackColor = Color.FromArgb(249, 115, 22) };
