@@ -30,10 +30,10 @@ public class ProgramTests
 
     static ProgramTests()
     {
-        // A data folder and registry of their own, so no real install is touched.
+        // A data folder of their own, so no installed files are touched. The Apps entry is the one
+        // in Mono's registry of the user who runs them (~/.mono/registry).
         if (Directory.Exists(Home)) Directory.Delete(Home, true);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
-        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Home, "registry"));
         Environment.SetEnvironmentVariable("PINGDBM_POWERSHELL_LOG", PowerShellLog);
         Setup = Assembly.LoadFrom(Path.Combine(Bin, "PINGdBm-Setup.exe")).GetType("Setup");
         // The launcher unpacks beside its own file, so it runs from a copy in a folder of its own.
